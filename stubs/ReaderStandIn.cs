@@ -15,7 +15,7 @@ namespace Stubs
         /// <summary>
         /// The points measured in a well, in microsteps; 0,0 is the shake point.
         /// </summary>
-        private static readonly (int X, int Y)[] WellPoints = { (0, 0), (101, 303), (202, 303) };
+        private static readonly (int X, int Y)[] WellPoints = { (0, 0), (101, 303), (303, 101) };
 
         private Session _session;
 
