@@ -28,7 +28,7 @@ namespace Brimerel.MIP.Platform.Domain
 
         public CommandType CommandType { get; set; }
 
-        public object[] Arguments { get; set; } = new object[0];
+        public object[] Arguments { get; set; }
 
         public bool IsBlocking { get; set; }
     }

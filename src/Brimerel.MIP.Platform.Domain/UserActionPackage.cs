@@ -7,8 +7,6 @@ namespace Brimerel.MIP.Platform.Domain
     /// </summary>
     public interface IUserActionPackage
     {
-        Guid Id { get; }
-
         string Message { get; }
 
         TimeSpan PauseTime { get; }
