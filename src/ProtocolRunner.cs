@@ -375,7 +375,12 @@ namespace Brimerel.MIP.Reader.AscentBase.ExecutionEngine
 
                 if (response.IsCompleted)
                 {
-                    _state = RunnerState.UploadDone;
+                    // An abort asked for during the upload keeps its state, so no execution starts.
+                    if (_state == RunnerState.Uploading)
+                    {
+                        _state = RunnerState.UploadDone;
+                    }
+
                     return true;
                 }
             }

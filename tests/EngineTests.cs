@@ -122,6 +122,22 @@ namespace Tests
         }
 
         [Fact]
+        public void UserAbortWhileTheUploadRunsStartsNoExecution()
+        {
+            _reader.ReplyReceived += (sender, e) =>
+            {
+                if (e.CommandType == CommandType.UploadMethod && e.IsExecuting)
+                {
+                    _engine.Abort(AbortType.UserRequest);
+                }
+            };
+            Run(1, new MeasurementStep());
+
+            Assert.Equal(new[] { "UploadMethod", "Abort" }, Sent);
+            Assert.Equal(new[] { "SessionAborted SessionAbortedByUser" }, _events);
+        }
+
+        [Fact]
         public void ReplyTheRunnerCannotPlaceDuringARunAbortsIt()
         {
             _engine.UserActionRequested += (sender, package) =>
