@@ -15,7 +15,7 @@ using Engine = Brimerel.MIP.Reader.AscentBase.ExecutionEngine.ExecutionEngine;
 namespace Tests
 {
     /// <summary>
-    /// The engine's jobs, joined as the example joins it, with the reader's stand-in.
+    /// The engine's runs, joined as the example joins it, with the reader's stand-in.
     /// </summary>
     public class EngineTests : IResultProcessor
     {
